@@ -453,6 +453,54 @@ namespace Installer
         }
        
 
+        /* This partition locator is used before Vista, where WMI has no
+         * Win32_Volume: the volumes are walked with the kernel32 calls
+         * and searched by label, as Find_Vista does.
+         */
+        private bool Find_XP()
+        {
+            int VolNameSize = 1024;
+            int NameLength = 64;
+            uint ReturnedLength = 0;
+
+            StringBuilder VolName = new StringBuilder(VolNameSize, VolNameSize);
+            StringBuilder VolLabel = new StringBuilder(NameLength, NameLength);
+            StringBuilder VolFileSys = new StringBuilder(NameLength, NameLength);
+            IntPtr FindHandle;
+
+            if ((FindHandle = FindFirstVolume(VolName, (UInt32)VolNameSize)).ToInt32() == INVALID_HANDLE_VALUE)
+            {
+                return false;
+            }
+
+            do
+            {
+                // USB -- Removable Media, otherwise Non Removable Media
+                if (GetVolumeInformation(VolName.ToString(), VolLabel, NameLength, IntPtr.Zero, IntPtr.Zero,
+                        IntPtr.Zero, VolFileSys, NameLength) != 0
+                    && VolLabel.ToString().Equals(m_VolumeLabel, StringComparison.CurrentCultureIgnoreCase)
+                    && GetDriveType(VolName.ToString()) == (m_UsbInstall ? DriveType.Removable : DriveType.Fixed))
+                {
+                    // the path names come back in the string, each ended by a null; a drive letter reads "X:\"
+                    string PathNames = new string('\0', VolNameSize);
+                    GetVolumePathNamesForVolumeNameW(VolName.ToString(), PathNames, (uint)VolNameSize, ref ReturnedLength);
+                    string driveLetter = PathNames.Substring(0, PathNames.IndexOf('\0'));
+
+                    m_DriveLetterAssigned = (driveLetter.Length == 3 && driveLetter.EndsWith(@":\"));
+                    HPTOOLSVOLPATH = m_DriveLetterAssigned ? driveLetter : "\\" + m_VolumeLabel + "_tempmount\\";
+                    m_InstallPathVolGuid = VolName.ToString();
+                    LogFileMessage("Partition: " + VolLabel.ToString() + (m_DriveLetterAssigned ? " - Drive Letter" : " - no Drive Letter"));
+
+                    FindVolumeClose(FindHandle);
+                    return true;
+                }
+            } while (FindNextVolume(FindHandle, VolName, (UInt32)VolNameSize));
+
+            FindVolumeClose(FindHandle);
+            return false;
+        }
+
+
        // check to see if drive, 0 contains GPT Type partition table
        private bool DetectGPTPartitions(out uint EspPartitionIndex)
        {
@@ -625,7 +673,7 @@ namespace Installer
 
             if (UsbDrivePartitionCount == 0)
             {
-                if (CreateDrivePartition(0, 0x100000))
+                if (CreateDrivePartition((uint)UsbDriveIndex, 0x100000))
                 {
                     return true;
                 }
