@@ -9,6 +9,6 @@ build:
 
 test: build
 	dotnet build tests -o out/tests
-	mono $(PACKAGES)/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe out/tests/Installer.Tests.dll
+	mono $(PACKAGES)/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe out/tests/Installer.Tests.dll
 
 .PHONY: build test
