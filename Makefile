@@ -1,5 +1,5 @@
 # make: builds out/Installer.exe with the stand-ins of stubs/ beside it; make test: that, then the tests under Mono
-PACKAGES = $(shell dotnet nuget locals global-packages --list | sed 's/^[^:]*: *//')
+PACKAGES = $(or $(NUGET_PACKAGES),$(HOME)/.nuget/packages)
 
 build:
 	dotnet build src/Installer -o out
