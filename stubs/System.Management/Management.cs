@@ -27,8 +27,8 @@ namespace System.Management
             var conditions = select.Groups[2].Success
                 ? Regex.Split(select.Groups[2].Value, @"\s+AND\s+", RegexOptions.IgnoreCase)
                     .Select(c => Regex.Match(c, @"^\s*(\w+)\s*=\s*(?:'([^']*)'|""([^""]*)""|(\S+))\s*$"))
-                    .Select(m => new KeyValuePair<string, string>(m.Groups[1].Value, m.Groups[2].Value + m.Groups[3].Value + m.Groups[4].Value))
-                : Enumerable.Empty<KeyValuePair<string, string>>();
+                    .Select(m => new KeyValuePair<string, string>(m.Groups[1].Value, m.Groups[2].Value + m.Groups[3].Value + m.Groups[4].Value)).ToList()
+                : new List<KeyValuePair<string, string>>();
 
             string folder = Path.Combine(Environment.GetEnvironmentVariable("STUB_MACHINE") ?? ".", select.Groups[1].Value);
             var files = Directory.Exists(folder) ? Directory.GetFiles(folder).OrderBy(f => f, StringComparer.Ordinal) : Enumerable.Empty<string>();
