@@ -197,17 +197,22 @@ public class InstallerTests : IDisposable
         Assert.Equal("2", Get("Win32_DiskDrive", "disk0", "Partitions"));
     }
 
-    [Fact]
-    public void UsesARemovableVolumeWithTheLabel()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]   // /esp with an EFI system partition on disk 0: still the USB volume
+    public void UsesARemovableVolumeWithTheLabel(bool esp)
     {
         WindowsDisk(free: 10 * GB);
+        if (esp)
+            Partition(0, 1, 100 * GB - 200 * MB, 100 * MB, Esp);
         Volume("fixed", "HP_TOOLS", "E:", 3, "FAT32");
         Volume("usb", "HP_TOOLS", "F:", 2, "FAT32");
 
-        Assert.Equal(0, Run("/usb"));
+        Assert.Equal(0, Run("/usb", esp ? "/esp" : ""));
 
         Assert.True(Installed(@"F:\\MellaDor\SystemDiags\", DiagsFiles));
         Assert.False(Directory.Exists(Path.Combine(Work, @"E:\\MellaDor")));
+        Assert.Empty(Directory.GetDirectories(Work, @"*\EFI"));
     }
 
     [Fact]

@@ -1060,7 +1060,7 @@ namespace Installer
 
             LogFileMessage("ExecuteInstall() ");
 
-            if (m_EnableEspInstall && m_EspPartitionIndex != UInt32.MaxValue)
+            if (!m_UsbInstall && m_EnableEspInstall && m_EspPartitionIndex != UInt32.MaxValue)
             {
                 int NxtAssignDriveLter = FindAvailableDriveLetter();
                 MountPointString = ((char)('A' + NxtAssignDriveLter)) + @":\";
