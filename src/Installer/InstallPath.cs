@@ -392,7 +392,7 @@ namespace Installer
                         // i.e. USB Flash storage device or non removable media
 
                         // USB -- Removable Media
-                        if (m_UsbInstall && Convert.ToInt32(objProperties["DriveType"].Value) == 2)
+                        if (m_UsbInstall && (DriveType)Convert.ToInt32(objProperties["DriveType"].Value) == DriveType.Removable)
                         {
 
                             if (driveLetter == null)
@@ -417,8 +417,8 @@ namespace Installer
 
 
                         }
-                        // DriveType == 3 (Non Removable Media)
-                        else if (!m_UsbInstall && Convert.ToInt32(objProperties["DriveType"].Value) == 3)
+                        // DriveType.Fixed (Non Removable Media)
+                        else if (!m_UsbInstall && (DriveType)Convert.ToInt32(objProperties["DriveType"].Value) == DriveType.Fixed)
                         {
 
                             if (driveLetter == null)
