@@ -511,26 +511,26 @@ namespace Installer
             ManagementObjectCollection collection = searcher.Get();
             bool GPTDiskDetected = false;
 
-            string driveType;
+            string PartType;
             uint Disk0PartitionIndex;
             EspPartitionIndex = uint.MaxValue;
 
             foreach (ManagementObject obj in collection)
             {
                 PropertyDataCollection objProperties = obj.Properties;
-                driveType =  objProperties["Type"].Value.ToString();
+                PartType =  objProperties["Type"].Value.ToString();
                 Disk0PartitionIndex = Convert.ToUInt32(objProperties["Index"].Value);
-                LogFileMessage("DetectGPTPartitions: Partition " + Convert.ToString(Disk0PartitionIndex + 1) + " is Type " + driveType);
+                LogFileMessage("DetectGPTPartitions: Partition " + Convert.ToString(Disk0PartitionIndex + 1) + " is Type " + PartType);
 
 
-                if (driveType.Contains("GPT:"))
+                if (PartType.Contains("GPT:"))
                 {
                     LogFileMessage("DetectGPTPartitions: Found GPT Partition.");
                     GPTDiskDetected = true;
                 }
 
                 /* look for ESP partition -- It will be labeled 'GPT: System' partition */
-                if (driveType.Contains("GPT: System"))
+                if (PartType.Contains("GPT: System"))
                 {
                     EspPartitionIndex = Disk0PartitionIndex;
                     LogFileMessage("DetectGPTPartitions: Found GPT System Partition at Index " +
@@ -994,21 +994,21 @@ namespace Installer
 
         private int FindAvailableDriveLetter()
         {
-            int NxtAssignDriveLter;
-            int DriveLetBitmask = 0;
+            int NextDriveLetter;
+            int DriveLetterBitmask = 0;
 
             // This call works in all NT derived systems (2000, xp, vista, etc)
             // This call gathers all the currently used drive letters
             // and packs them from A-Z (bit0 - bit25(unsigned) into
             // a 32bit unsigned int.
-            DriveLetBitmask = GetLogicalDrives();
-            if (DriveLetBitmask != 0)
+            DriveLetterBitmask = GetLogicalDrives();
+            if (DriveLetterBitmask != 0)
             {
-                for (NxtAssignDriveLter = 2; NxtAssignDriveLter < 26; NxtAssignDriveLter++)
+                for (NextDriveLetter = 2; NextDriveLetter < 26; NextDriveLetter++)
                 {
-                    if ((DriveLetBitmask & (1 << NxtAssignDriveLter)) == 0)
+                    if ((DriveLetterBitmask & (1 << NextDriveLetter)) == 0)
                     {
-                        return NxtAssignDriveLter;
+                        return NextDriveLetter;
                     }
                 }
 
@@ -1062,8 +1062,8 @@ namespace Installer
 
             if (!m_UsbInstall && m_EnableEspInstall && m_EspPartitionIndex != UInt32.MaxValue)
             {
-                int NxtAssignDriveLter = FindAvailableDriveLetter();
-                MountPointString = ((char)('A' + NxtAssignDriveLter)) + @":\";
+                int NextDriveLetter = FindAvailableDriveLetter();
+                MountPointString = ((char)('A' + NextDriveLetter)) + @":\";
                 if (MountEFISystemPartition(true, MountPointString))
                 {
                     RetVal = InstallFiles(MountPointString, true);
@@ -1076,8 +1076,8 @@ namespace Installer
                 {
                     if (m_AssignDriveLetter)
                     {
-                        int NxtAssignDriveLter = FindAvailableDriveLetter();
-                        MountPointString = ((char)('A' + NxtAssignDriveLter)) + @":\";
+                        int NextDriveLetter = FindAvailableDriveLetter();
+                        MountPointString = ((char)('A' + NextDriveLetter)) + @":\";
                         LogFileMessage("Mounting HP_TOOLS Partition at " + MountPointString);
                     }
                     else
