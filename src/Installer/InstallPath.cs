@@ -169,16 +169,13 @@ namespace Installer
 
         public bool GetPCIDString(out string szPCID)
         {
-            string szSCID    = string.Empty;
-
-
             // configuration Codes
             // Configuration ID
             // PCID
             // System Configuration ID
 
-            string query = string.Format("SELECT Value FROM HP_BIOSSetting WHERE Name = 'System Configuration ID'");
-            string query2 = string.Format("SELECT Value FROM HP_BIOSSetting WHERE Name = 'PCID'");
+            string query = "SELECT Value FROM HP_BIOSSetting WHERE Name = 'System Configuration ID'";
+            string query2 = "SELECT Value FROM HP_BIOSSetting WHERE Name = 'PCID'";
 
             try
             {
@@ -739,7 +736,6 @@ namespace Installer
 
             ulong PreviousEndOffset = 0;
             ulong PartitionOffset = 0;
-            uint Index = 0;
 
             // we need to find a suitable area on the disk to
             // create the partition.  Wierdly,  you can only create partitions
@@ -764,7 +760,6 @@ namespace Installer
                     break;
                 }
                 PreviousEndOffset = thisOffset + thisSize;
-                Index = Index + 1;
             }
 
 
@@ -778,19 +773,15 @@ namespace Installer
 
         private bool CreateDrivePartition(uint DiskIndex, ulong Offset)
         {
-            Guid myGuid;
             string myStr;
             string MountPointString;
             ulong PartitionSizeInMB;
-            ulong OffsetInKB;
 
 
-            myGuid = Guid.NewGuid();
-            myStr = myGuid.ToString() + ".tmp";
+            myStr = Guid.NewGuid().ToString() + ".tmp";
 
             MountPointString = @"c:\windows\MellaDor\" + Guid.NewGuid().ToString();
             PartitionSizeInMB = m_PartitionSize / 0x0100000;
-            OffsetInKB = Offset / 0x0400;
 
             // KB: 919446
             if (System.Environment.OSVersion.Version.Major > 5)
