@@ -773,12 +773,12 @@ namespace Installer
 
         private bool CreateDrivePartition(uint DiskIndex, ulong Offset)
         {
-            string myStr;
+            string ScriptFileName;
             string MountPointString;
             ulong PartitionSizeInMB;
 
 
-            myStr = Guid.NewGuid().ToString() + ".tmp";
+            ScriptFileName = Guid.NewGuid().ToString() + ".tmp";
 
             MountPointString = @"c:\windows\MellaDor\" + Guid.NewGuid().ToString();
             PartitionSizeInMB = m_PartitionSize / 0x0100000;
@@ -789,7 +789,7 @@ namespace Installer
                 // keep the label from breaking out of the quoted script argument
                 string safeLabel = (m_VolumeLabel ?? string.Empty).Replace("\"", "").Replace("\r", "").Replace("\n", "");
 
-                StreamWriter sw = new StreamWriter(@"c:\windows\MellaDor\" + myStr);
+                StreamWriter sw = new StreamWriter(@"c:\windows\MellaDor\" + ScriptFileName);
                 sw.WriteLine("Select disk " + DiskIndex.ToString());
                 sw.WriteLine("Create partition primary size=" + PartitionSizeInMB.ToString());
                 sw.WriteLine("Format FS=FAT32 LABEL=\"" + safeLabel + "\" QUICK");
@@ -799,7 +799,7 @@ namespace Installer
                 Process diskpartProc = new Process();
                 diskpartProc.EnableRaisingEvents = false;
                 diskpartProc.StartInfo.FileName = "diskpart";
-                diskpartProc.StartInfo.Arguments = @"/s c:\windows\MellaDor\" + myStr;
+                diskpartProc.StartInfo.Arguments = @"/s c:\windows\MellaDor\" + ScriptFileName;
                 diskpartProc.Start();
                 diskpartProc.WaitForExit();
 
@@ -809,13 +809,13 @@ namespace Installer
                 {
                     return false;
                 }
-                File.Delete(@"c:\windows\MellaDor\" + myStr);
+                File.Delete(@"c:\windows\MellaDor\" + ScriptFileName);
             }
             else
             {
                 Directory.CreateDirectory(MountPointString);
 
-                StreamWriter sw = new StreamWriter(@"c:\windows\MellaDor\" + myStr);
+                StreamWriter sw = new StreamWriter(@"c:\windows\MellaDor\" + ScriptFileName);
                 sw.WriteLine("Select disk " + DiskIndex.ToString());
                 sw.WriteLine("Create partition primary size=" + PartitionSizeInMB.ToString());
                 sw.WriteLine("Assign mount=" + MountPointString);
@@ -825,7 +825,7 @@ namespace Installer
                 Process diskpartProc = new Process();
                 diskpartProc.EnableRaisingEvents = false;
                 diskpartProc.StartInfo.FileName = "diskpart";
-                diskpartProc.StartInfo.Arguments = @"/s c:\windows\MellaDor\" + myStr;
+                diskpartProc.StartInfo.Arguments = @"/s c:\windows\MellaDor\" + ScriptFileName;
                 diskpartProc.Start();
                 diskpartProc.WaitForExit();
 
@@ -835,7 +835,7 @@ namespace Installer
                 {
                     return false;
                 }
-                File.Delete(@"c:\windows\MellaDor\" + myStr);
+                File.Delete(@"c:\windows\MellaDor\" + ScriptFileName);
 
                 Process formatProc = new Process();
                 formatProc.EnableRaisingEvents = false;
@@ -851,7 +851,7 @@ namespace Installer
                     return false;
                 }
 
-                StreamWriter  sw2 = new StreamWriter(@"c:\windows\MellaDor\" + myStr);
+                StreamWriter  sw2 = new StreamWriter(@"c:\windows\MellaDor\" + ScriptFileName);
                 sw2.WriteLine("Select disk " + DiskIndex.ToString());
 
                 sw2.WriteLine("Select volume=" + MountPointString);
@@ -862,7 +862,7 @@ namespace Installer
                 Process diskpartProc2 = new Process();
                 diskpartProc2.EnableRaisingEvents = false;
                 diskpartProc2.StartInfo.FileName = "diskpart";
-                diskpartProc2.StartInfo.Arguments = @"/s c:\windows\MellaDor\" + myStr;
+                diskpartProc2.StartInfo.Arguments = @"/s c:\windows\MellaDor\" + ScriptFileName;
                 diskpartProc2.Start();
                 diskpartProc2.WaitForExit();
 
@@ -873,7 +873,7 @@ namespace Installer
                     return false;
                 }
 
-                File.Delete(@"c:\windows\MellaDor\" + myStr);
+                File.Delete(@"c:\windows\MellaDor\" + ScriptFileName);
                 Directory.Delete(MountPointString);
             }
 
@@ -883,7 +883,7 @@ namespace Installer
 
         private bool ShrinkMainPartition()
         {
-            string myStr;
+            string ScriptFileName;
 
             // Get number on main NTFS partition on Disk0
             int MainNtfsPartition = FindMainNtfsPartition();
@@ -893,7 +893,7 @@ namespace Installer
             }
 
             // Create and execute diskpart script to shrink main NTFS partition
-            myStr = Guid.NewGuid().ToString() + ".tmp";
+            ScriptFileName = Guid.NewGuid().ToString() + ".tmp";
 
             // calculate the subtraction of the HP_TOOLS partition size (in B) from the 
             // size of the current main NTFS partition. 8MB has been added to the size
@@ -901,7 +901,7 @@ namespace Installer
             // be enough space on the disk to partition and format the HP_TOOLS disk.
 
             ulong TotalPartitionSizeInMB = (m_PartitionSize / 0x0100000) + 8;
-            StreamWriter sw = new StreamWriter(@"c:\windows\MellaDor\" + myStr);
+            StreamWriter sw = new StreamWriter(@"c:\windows\MellaDor\" + ScriptFileName);
             sw.WriteLine("Select disk 0");
             sw.WriteLine("Select partition " + MainNtfsPartition.ToString());
             sw.WriteLine("Shrink desired=" + TotalPartitionSizeInMB.ToString() +
@@ -912,7 +912,7 @@ namespace Installer
             Process diskpartProc = new Process();
             diskpartProc.EnableRaisingEvents = false;
             diskpartProc.StartInfo.FileName = "diskpart";
-            diskpartProc.StartInfo.Arguments = @"/s c:\windows\MellaDor\" + myStr;
+            diskpartProc.StartInfo.Arguments = @"/s c:\windows\MellaDor\" + ScriptFileName;
             diskpartProc.Start();
             diskpartProc.WaitForExit();
 
@@ -923,7 +923,7 @@ namespace Installer
                 return false;
             }
 
-            File.Delete(@"c:\windows\MellaDor\" + myStr);
+            File.Delete(@"c:\windows\MellaDor\" + ScriptFileName);
             return true;
         }
 
@@ -1471,12 +1471,12 @@ namespace Installer
             XmlDocument doc;
             try
             {
-                Assembly _assembly = Assembly.GetExecutingAssembly();
+                Assembly assembly = Assembly.GetExecutingAssembly();
 
-                Stream _textStreamReader = _assembly.GetManifestResourceStream("Installer.InstallerMessages.xml");
+                Stream messageStream = assembly.GetManifestResourceStream("Installer.InstallerMessages.xml");
                                 
                 doc = new XmlDocument();
-                doc.Load(_textStreamReader);
+                doc.Load(messageStream);
                 
             }
             catch (Exception e)
